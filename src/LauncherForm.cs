@@ -48,7 +48,11 @@ namespace GalleonsWake.Launcher
         void FitToScreen()
         {
             // DeviceDpi can be 0 before the handle exists, so 96 is used as the baseline.
+#if MONO
+            int dpi = 96;
+#else
             int dpi = DeviceDpi > 0 ? DeviceDpi : 96;
+#endif
             var wa = Screen.FromControl(this).WorkingArea;
             // The scale is the smaller of two values: 85% of the DPI scale, or 90% of the work
             // area. For example, at 96 DPI on a 1920×1040 work area, it is min(0.85, 1.8, 1.27),
@@ -58,7 +62,9 @@ namespace GalleonsWake.Launcher
             ClientSize = new Size((int)(ArtW * _s), (int)(ArtH * _s));
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e) { base.OnDpiChanged(e); FitToScreen(); Invalidate(); }
+#endif
         Rectangle Scaled(Rectangle r) => new Rectangle((int)(r.X * _s), (int)(r.Y * _s), (int)(r.Width * _s), (int)(r.Height * _s));
 
         protected override void OnShown(EventArgs e) { base.OnShown(e); _ = UpdateAsync(verifyAll: false); }

@@ -38,7 +38,7 @@ namespace GalleonsWake.Launcher
             if (!first)
                 return 0;
 
-            var here = Process.GetCurrentProcess().MainModule.FileName;
+            var here = Application.ExecutablePath;
             // This removes the copy left behind by a previous self-update. It fails quietly while
             // that copy is still running.
             try { File.Delete(Path.Combine(InstallDir, "GalleonsWakeLauncher.new.exe")); } catch { }
@@ -82,7 +82,7 @@ namespace GalleonsWake.Launcher
             // The wait is limited to 15 s. If the old process is already gone, GetProcessById
             // throws, and the copy goes ahead anyway.
             try { Process.GetProcessById(oldPid).WaitForExit(15000); } catch { }
-            var self = Process.GetCurrentProcess().MainModule.FileName;
+            var self = Application.ExecutablePath;
             // The copy is retried up to 20 times, 500 ms apart, for about 10 s in all, while the
             // old file is still locked. The old path is started even if every attempt failed.
             for (int i = 0; i < 20; i++)
