@@ -192,13 +192,15 @@ namespace GalleonsWake.Launcher
 
         /// <summary>Is the installed game running? Files it holds open can't be written, so
         /// updating around it would leave both old and new behind.</summary>
-        static bool GameRunning() => Process.GetProcessesByName("GalleonsWake").Any(p =>
+        static bool GameRunning() => Process.GetProcessesByName("GalleonsWake").Count(p =>
         {
             // Only a process started from this game folder blocks the update. Reading MainModule
-            // can throw for processes we can't inspect, and those are ignored.
-            try { return p.MainModule.FileName.StartsWith(Program.GameDir, StringComparison.OrdinalIgnoreCase); }
-            catch { return false; }
-        });
+            // can throw for processes we can't inspect, and those are ignored. Every process is
+            // visited, not just up to the first match, so that each one is disposed.
+            using (p)
+                try { return p.MainModule.FileName.StartsWith(Program.GameDir, StringComparison.OrdinalIgnoreCase); }
+                catch { return false; }
+        }) > 0;
 
         void Play()
         {
@@ -221,6 +223,9 @@ namespace GalleonsWake.Launcher
         {
             // Dividing by 0.85 cancels the baseline scale factor, so at 96 DPI the font is 10 pt.
             var menu = new ContextMenuStrip { Font = new Font("Segoe UI", 10f * _s / 0.85f) };
+            // A new menu and font are made on each click, so both are disposed once the menu has
+            // closed; later, because an item's click handler can still run after the close.
+            menu.Closed += (_, _) => BeginInvoke(new Action(() => { menu.Dispose(); menu.Font.Dispose(); }));
             menu.Items.Add("Check game files", null, (_, _) => _ = UpdateAsync(verifyAll: true)).Enabled = !_busy;
             menu.Items.Add("Open game folder", null, (_, _) =>
             {
