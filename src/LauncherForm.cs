@@ -287,7 +287,7 @@ namespace GalleonsWake.Launcher
             if (_progress is double p)
             {
                 var bar = new RectangleF(ClientSize.Width / 2f - 230 * _s, 628 * _s, 460 * _s, 7 * _s);
-                using (var riverTrack = new SolidBrush(Color.FromArgb(170, 0, 0, 0))) g.FillRectangle(riverTrack, bar);
+                using (var track = new SolidBrush(Color.FromArgb(170, 0, 0, 0))) g.FillRectangle(track, bar);
                 using var fill = new System.Drawing.Drawing2D.LinearGradientBrush(bar, Color.FromArgb(255, 211, 74), Color.FromArgb(201, 138, 20), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
                 // The fill is clamped to the 0–1 range so a progress overshoot never draws past
                 // the track.
